@@ -1,0 +1,25 @@
+using System;
+
+namespace Valbeto.Evolution.ServiceBus
+{
+    /// <summary>
+    /// Receives raw connection events from the bus client.
+    /// </summary>
+    public interface IMessageBusController
+    {
+        void Connecting();
+
+        void Connected();
+
+        void Disconnecting();
+
+        void Disconnected();
+
+        void Received(string data);
+
+        /// <summary>
+        /// The exception may be null.
+        /// </summary>
+        void Faulted(Exception ex = null);
+    }
+}

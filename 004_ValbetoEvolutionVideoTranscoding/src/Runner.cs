@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Valbeto.Evolution.VideoTranscoding
+{
+    /// <summary>
+    /// Runs an executable located next to this assembly, collects its stdout and stderr, and raises
+    /// events for each line.
+    /// </summary>
+    public class Runner : IDisposable
+    {
+        public string Command { get; private set; }
+        public IDictionary<string, string> Arguments { get; private set; }
+        public bool StandardErrorAsOutput { get; private set; }
+
+        public event EventHandler<DataReceivedEventArgs> ErrorDataReceived;
+        public event EventHandler<DataReceivedEventArgs> OutputDataReceived;
+
+        Process _process;
+        AutoResetEvent _outputWait;
+        AutoResetEvent _errorWait;
+        StringBuilder _output;
+        StringBuilder _error;
+        
+        public Runner(string command, IDictionary<string, string> arguments, bool standardErrorAsOutput = false)
+        {
+            this.Command = command;
+            this.Arguments = arguments;
+            this.StandardErrorAsOutput = standardErrorAsOutput;
+        }
+
+        public Task<string> RunAsync(int timeoutSeconds, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            _output = new StringBuilder();
+            _error = new StringBuilder();
+
+            var tcs = new TaskCompletionSource<string>();
+
+            // On cancellation the process is killed and the task faults with
+            // OperationCanceledException instead of being marked canceled.
+            cancellationToken.Register(() => {
+                ForceExit();
+                tcs.TrySetException(new OperationCanceledException($"{Command} execution canceled."));
+            });
+
+            try
+            {
+                using (_outputWait = new AutoResetEvent(false))
+                using (_errorWait = new AutoResetEvent(false))
+                using (_process = new Process
+                {
+                    StartInfo =
+                    {
+                        CreateNoWindow = true,
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        FileName = Path.Combine(this.GetCurrentassemblyDirectory(),this.Command),
+                        Arguments = this.GetArgumentString()
+                    }
+                })
+                {
+                    _process.OutputDataReceived += Process_OutputDataReceived;
+                    _process.ErrorDataReceived += Process_ErrorDataReceived;
+
+                    _process.Start();
+                    _process.BeginOutputReadLine();
+                    _process.BeginErrorReadLine();
+
+                    // Each wait gets the full timeout, so the total wait can reach three times
+                    // timeoutSeconds. The null or empty line marking the end of each stream must
+                    // arrive before the collected text is complete.
+                    if (_process.WaitForExit(timeoutSeconds * 1000) && _outputWait.WaitOne(timeoutSeconds * 1000) && _errorWait.WaitOne(timeoutSeconds * 1000))
+                    {
+                        tcs.TrySetResult(StandardErrorAsOutput ? _error.ToString() : _output.ToString());
+                    }
+                    else
+                    {
+                        ForceExit();
+
+                        tcs.TrySetException(new RunnerTimeoutException($"{Command} execution exceeded specified timeout of {timeoutSeconds} seconds."));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                tcs.TrySetException(e);
+            }
+
+            // The method blocks until the process ends, so the returned task is already finished
+            // when the caller gets it.
+            return tcs.Task;
+        }
+
+        void Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        {
+            // A null or empty line signals end of stream. A handle that is already closed is not
+            // signalled, because the run may have ended already.
+            if (string.IsNullOrEmpty(e.Data) && _outputWait?.GetSafeWaitHandle()?.IsClosed != true)
+            {
+                _outputWait?.Set();
+            }
+            else
+            {
+                _output?.AppendLine(e.Data);
+            }
+
+            this.OutputDataReceived?.Invoke(sender, e);
+        }
+
+        void Process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
+        {
+            if (string.IsNullOrEmpty(e.Data) && _errorWait?.GetSafeWaitHandle()?.IsClosed != true)
+            {
+                _errorWait?.Set();
+            }
+            else
+            {
+                _error?.AppendLine(e.Data);
+            }
+
+
+            // With StandardErrorAsOutput, stderr lines are raised as output events, which is how
+            // FFmpeg progress reaches subscribers.
+            if (this.StandardErrorAsOutput)
+            {
+                this.OutputDataReceived?.Invoke(sender, e);
+            }
+            else
+            {
+                this.ErrorDataReceived?.Invoke(sender, e);
+            }
+        }
+
+        public void ForceExit()
+        {
+            _process?.Kill();
+            _process?.Dispose();
+        }
+
+        string GetArgumentString()
+        {
+            String seperator = string.Empty;
+            // Example: {"i":"\"a\""}, {"":"\"b\""} becomes -i "a" "b" ; an empty key emits only
+            // the value.
+            return string.Join(seperator, this.Arguments?.Select(arg => (string.IsNullOrEmpty(arg.Key) ? "" : "-" + arg.Key + " ") + arg.Value + " ")?.ToArray());
+        }
+
+        string GetCurrentassemblyDirectory()
+        {
+            // CodeBase is a URI, so it is unescaped to get a file system path.
+            return Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Path));
+        }
+
+        public void Dispose()
+        {
+            if (_process != null)
+            {
+                _process.OutputDataReceived -= Process_OutputDataReceived;
+                _process.ErrorDataReceived -= Process_ErrorDataReceived;
+
+                _process.Dispose();
+                _process = null;
+            }
+
+            if (_errorWait != null)
+            {
+                _errorWait.Dispose();
+                _errorWait = null;
+            }
+
+            if (_outputWait != null)
+            {
+                _outputWait.Dispose();
+                _outputWait = null;
+            }
+        }
+    }
+}

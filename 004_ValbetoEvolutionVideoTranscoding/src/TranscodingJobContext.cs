@@ -1,0 +1,25 @@
+namespace Valbeto.Evolution.VideoTranscoding
+{
+	public class TranscodingJobContext : ITranscodingJobContext
+	{
+		private ITranscoder _ccurrentTranscoder;
+
+		public void Interrupt()
+		{
+			// The flag is set before the transcoder is stopped, so a job seeing the converter exit
+			// can tell it was interrupted.
+			IsInterrupted = true;
+			if (_ccurrentTranscoder != null)
+			{
+				_ccurrentTranscoder.ForceExit();
+			}
+		}
+
+		public bool IsInterrupted { get; private set; }
+
+		public void RegisterCurrentTranscoder(ITranscoder transcoder)
+		{
+			_ccurrentTranscoder = transcoder;
+		}
+	}
+}
