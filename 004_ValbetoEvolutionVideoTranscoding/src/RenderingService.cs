@@ -90,7 +90,7 @@ namespace Valbeto.Evolution.VideoTranscoding
 
             // Throwing here tells the file viewer to fall back to its own basic viewer rather than
             // render this extension.
-            if (video.Status == FileStatus.Queued && viewType == FileViewerViewType.Stream && configuration.ShowBasicViewerWhileQueued)
+            if (video.Status == FileStatus.NotConverted && viewType == FileViewerViewType.Stream && configuration.ShowBasicViewerWhileQueued)
                 throw new FileViewerNotSupportedException();
 
             var videoWidth = video.Width ?? DEFAULT_WIDTH;

@@ -8,7 +8,6 @@ using Valbeto.Evolution.Extensibility.Configuration.Version1;
 using Valbeto.Evolution.Extensibility.Sockets.Version1;
 using Valbeto.Evolution.Extensibility.Storage.Version1;
 using Valbeto.Evolution.Extensibility.UI.Version1;
-using Valbeto.Evolution.Extensibility.Urls.Version1;
 using Valbeto.Evolution.Extensibility.Version1;
 using Valbeto.Evolution.Extensibility.Version2;
 
@@ -24,7 +23,8 @@ namespace Valbeto.Evolution.VideoTranscoding
         IScriptedContentFragmentFactoryDefaultProvider,
         IPluginTypesEditor,
         ISocket,
-        IRequiredConfigurationPlugin
+        IRequiredConfigurationPlugin,
+        IAdminPanelViewProvider
     {
         public string[] SupportedFileExtensions { get; } = new [] {"3gp", "avi", "flv", "m4v", "mkv", "mov", "mp2", "mp4", "mpeg", "mpg", "ogv", "webm", "wmv"};
 
@@ -145,7 +145,7 @@ namespace Valbeto.Evolution.VideoTranscoding
         {
             get
             {
-                return new Type[] { typeof(VideoTranscodingSecureFileStore), typeof(VideoTranscodingUnsecureFileStore), typeof(TranscodingJob)};
+                return new Type[] { typeof(VideoTranscodingSecureFileStore), typeof(VideoTranscodingUnsecureFileStore), typeof(TranscodingJob), typeof(VideoTranscodingNotification)};
             }
         }
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Azure.Core;
 using Azure.Messaging.ServiceBus;
 using Valbeto.Evolution.Extensibility;
 using Valbeto.Evolution.Extensibility.Api.Version1;

@@ -1,6 +1,6 @@
 using System;
 
-namespace Valbeto.Evolution.ServiceBus
+namespace Valbeto.Evolution.Extensibility.Sockets.Version2
 {
     /// <summary>
     /// Receives raw connection events from the bus client.

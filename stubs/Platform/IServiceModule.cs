@@ -1,4 +1,4 @@
-namespace Valbeto.Evolution.VideoTranscoding
+namespace Valbeto.Evolution.Extensibility.Version1
 {
 	/// <summary>
 	/// A service module, providing service bindings.

@@ -1,7 +1,6 @@
 using System;
-using Valbeto.DynamicConfiguration.Components;
 
-namespace Valbeto.Evolution.VideoTranscoding
+namespace Valbeto.Evolution.Extensibility.Version1
 {
 	/// <summary>
 	/// Manages the services exposed by modules.
