@@ -186,24 +186,29 @@ namespace Valbeto.Evolution.Platform
 
             foreach (var job in PluginManager.Get<IRecurringEvolutionJobPlugin>())
             {
-                var running = 0;
                 var interval = job.DefaultSchedule.Interval;
-                _jobTimers.Add(new Timer(_ =>
-                {
-                    if (Interlocked.Exchange(ref running, 1) == 1) return;
-                    try
-                    {
-                        job.Execute(new JobData { CancellationToken = TaskUtility.Stopping.Token });
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Log(ex);
-                    }
-                    finally
-                    {
-                        running = 0;
-                    }
-                }, null, interval, interval));
+                _jobTimers.Add(new Timer(_ => RunJob(job, false), null, interval, interval));
+            }
+        }
+
+        /// <summary>
+        /// Runs a job as its schedule does; one run at a time per job. A scheduled run finding the
+        /// job busy is skipped, a requested one waits for it.
+        /// </summary>
+        public void RunJob(IRecurringEvolutionJobPlugin job, bool wait = true)
+        {
+            if (!Monitor.TryEnter(job, wait ? Timeout.Infinite : 0)) return;
+            try
+            {
+                job.Execute(new JobData { CancellationToken = TaskUtility.Stopping.Token });
+            }
+            catch (Exception ex)
+            {
+                Log.Log(ex);
+            }
+            finally
+            {
+                Monitor.Exit(job);
             }
         }
 
