@@ -1,4 +1,5 @@
 using System;
+using Valbeto.Evolution.Extensibility.Sockets.Version2;
 
 namespace Valbeto.Evolution.ServiceBus
 {
