@@ -8,6 +8,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -439,7 +440,16 @@ namespace Valbeto.Evolution.Platform
                 var extensions = options.Extensions
                     .Where(e => script.Contains("$" + e.ExtensionName))
                     .ToDictionary(e => e.ExtensionName, e => e.GetExtension(context));
-                return new JavaScriptSerializer().Serialize(new { fragment = (string)fragment.Attribute("name"), extensions });
+                try
+                {
+                    return new JavaScriptSerializer().Serialize(new { fragment = (string)fragment.Attribute("name"), extensions });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    // What an extension's property throws reaches the caller as it was thrown.
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    throw;
+                }
             }
         }
     }
