@@ -71,7 +71,6 @@ namespace Valbeto.Evolution.ServiceBus
         public void Disconnected()
         {
             this._connectingEventRaised = false;
-            this._faultedEventRaised = false;
 
             this.LogEvent("Azure Service Bus disconnected");
             this._unsafeApis.LogBusDiagnostic(SocketMessageBusDiagnosticAction.Disconnected);
