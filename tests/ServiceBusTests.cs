@@ -37,7 +37,10 @@ namespace Valbeto.Tests
             finally
             {
                 host.Dispose();
-                Directory.Delete(Path.Combine(Path.GetTempPath(), "servicebus", "valbeto-tests"), true);
+                if (Directory.Exists(Path.Combine(Path.GetTempPath(), "servicebus", "valbeto-tests")))
+                {
+                    Directory.Delete(Path.Combine(Path.GetTempPath(), "servicebus", "valbeto-tests"), true);
+                }
             }
             Assert.Contains(host.Log.Entries, e => e.EndsWith("Message bus disconnected: " + identity));
         }
