@@ -279,7 +279,7 @@ namespace Valbeto.Evolution.ServiceBus
                 using (var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutCancellationTokenSource.Token, cancellationToken))
                 {
                     return _taskFactory
-                        .StartNew(() => func(linkedCancellationTokenSource.Token).TimeoutAsync((TimeSpan)timeout, linkedCancellationTokenSource.Token), linkedCancellationTokenSource.Token)
+                        .StartNew(() => func(linkedCancellationTokenSource.Token).TimeoutAsync((TimeSpan)timeout, linkedCancellationTokenSource.Token))
                         .Unwrap()
                         .GetAwaiter()
                         .GetResult();
