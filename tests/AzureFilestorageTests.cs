@@ -61,6 +61,8 @@ namespace Valbeto.Tests
             });
             WaitFor(() =>
             {
+                // Exits at once when the port is taken.
+                Assert.False(_server.HasExited, "azurite-blob exited");
                 try
                 {
                     using (new TcpClient(endpoint.Host, endpoint.Port)) return true;
@@ -96,8 +98,8 @@ namespace Valbeto.Tests
     }
 
     /// <summary>
-    /// A secured store for the PerFile job run: visitors may read every file but "private.txt",
-    /// and the check fails for "broken.txt".
+    /// A secured store for the PerFile job run: visitors may read the files in folder "a.b" (the
+    /// platform's form of a/b) only, and the check fails for "broken.txt".
     /// </summary>
     public class AzureFilestorageTestStore : IPlugin, ISecuredCentralizedFileStore
     {
@@ -109,7 +111,7 @@ namespace Valbeto.Tests
         public bool UserHasAccess(int userId, string path, string fileName)
         {
             if (fileName == "broken.txt") throw new InvalidOperationException("access check failed");
-            return fileName != "private.txt";
+            return path == "a.b";
         }
     }
 
