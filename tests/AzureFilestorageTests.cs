@@ -180,7 +180,7 @@ namespace Valbeto.Tests
                 {
                     var permissions = existing.GetPermissions();
                     return permissions.PublicAccess == access
-                        && (permissions.SharedAccessPolicies.TryGetValue("valbeto", out var policy) ? policy.Permissions == SharedAccessBlobPermissions.Read : false) == readPolicy;
+                        && (permissions.SharedAccessPolicies.TryGetValue("valbeto", out var policy) && policy.Permissions == SharedAccessBlobPermissions.Read) == readPolicy;
                 });
             }
         }
