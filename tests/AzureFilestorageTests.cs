@@ -91,7 +91,10 @@ namespace Valbeto.Tests
 
         public void Dispose()
         {
-            _server.Kill();
+            if (!_server.HasExited)
+            {
+                _server.Kill();
+            }
             _server.WaitForExit();
             Directory.Delete(Folder, true);
         }
