@@ -36,7 +36,15 @@ namespace Valbeto.Tests
         public RedisServerFixture()
         {
             _server = StartServer(Port);
-            _admin = ConnectionMultiplexer.Connect($"{Host}:{Port},password={Password}");
+            try
+            {
+                _admin = ConnectionMultiplexer.Connect($"{Host}:{Port},password={Password}");
+            }
+            catch
+            {
+                _server.Kill();
+                throw;
+            }
         }
 
         public static Process StartServer(int port)
@@ -90,12 +98,8 @@ namespace Valbeto.Tests
         /// <summary>Plugin settings as the platform hands them to RedisPlugin.Update.</summary>
         private static NameValueCollection Settings(string host, int? port, string password)
         {
-            var settings = new NameValueCollection();
-            foreach (var setting in new[] { Tuple.Create("host", host), Tuple.Create("port", port?.ToString()), Tuple.Create("password", password) }.Where(s => s.Item2 != null))
-            {
-                settings["Valbeto.Evolution.Redis.RedisPlugin:" + setting.Item1] = setting.Item2;
-            }
-            return settings;
+            const string prefix = "Valbeto.Evolution.Redis.RedisPlugin:";
+            return new NameValueCollection { { prefix + "host", host }, { prefix + "port", port?.ToString() }, { prefix + "password", password } };
         }
 
         /// <summary>
@@ -106,7 +110,15 @@ namespace Valbeto.Tests
         {
             _db.KeyDelete(Tags);
             var host = PlatformHost.Start(settings ?? Settings(RedisServerFixture.Host, RedisServerFixture.Port, RedisServerFixture.Password), typeof(RedisPlugin).Assembly);
-            WaitFor(() => !connects || _db.SetContains(Tags, Placeholder));
+            try
+            {
+                WaitFor(() => !connects || _db.SetContains(Tags, Placeholder));
+            }
+            catch
+            {
+                host.Dispose();
+                throw;
+            }
             return host;
         }
 
@@ -130,13 +142,18 @@ namespace Valbeto.Tests
         {
             var client = Client(RedisServerFixture.LostServerPort);
             var controller = new Controller();
-            using (var server = RedisServerFixture.StartServer(RedisServerFixture.LostServerPort))
+            var server = RedisServerFixture.StartServer(RedisServerFixture.LostServerPort);
+            try
             {
                 await client.ConnectAsync(controller);
+            }
+            finally
+            {
                 server.Kill();
                 server.WaitForExit();
             }
-            WaitFor(() => controller.Events.Contains("Faulted"));
+            // Both of its connections (commands and subscription) report the failure.
+            WaitFor(() => controller.Events.Count(e => e == "Faulted") == 2);
             return client;
         }
 
@@ -250,14 +267,9 @@ namespace Valbeto.Tests
 
                 _db.KeyExpire("a", TimeSpan.FromMinutes(1));
                 Assert.NotNull(cache.Get("a"));
-                if (renewed)
-                {
-                    WaitFor(() => _db.KeyTimeToLive("a").Value.TotalMinutes > 29.9);
-                }
-                else
-                {
-                    Assert.InRange(_db.KeyTimeToLive("a").Value.TotalMinutes, 0, 1);
-                }
+                // The renewal is sent fire-and-forget: one more call on the same connection lets it land.
+                cache.Get("b");
+                Assert.InRange(_db.KeyTimeToLive("a").Value.TotalMinutes, renewed ? 29.9 : 0, renewed ? 30 : 1);
             }
         }
 
