@@ -143,7 +143,7 @@ namespace Valbeto.Evolution.Platform
 
     public class PlatformNotifications : INotifications
     {
-        internal readonly List<Notification> Notifications = new List<Notification>();
+        public readonly List<Notification> Notifications = new List<Notification>();
 
         public Notification Get(Guid notificationId)
         {

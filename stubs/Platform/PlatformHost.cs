@@ -52,6 +52,17 @@ namespace Valbeto.Evolution.Platform
         public FragmentController Fragments { get; } = new FragmentController();
         public IList<IPlugin> Plugins => _plugins.ToList();
 
+        static PlatformHost()
+        {
+            // Under Mono, System.Web's first use swaps the configuration system for the web one,
+            // which in another AppDomain (a test runner's) reads the runner's configuration instead
+            // of the application's. The plugins read the application's, so it is put back.
+            var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var original = configSystem?.GetValue(null);
+            var hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+            configSystem?.SetValue(null, original);
+        }
+
         private PlatformHost(NameValueCollection settings)
         {
             _settings = settings;
@@ -185,7 +196,8 @@ namespace Valbeto.Evolution.Platform
             }
             PluginManager.RaiseAfterInitialization();
 
-            foreach (var job in PluginManager.Get<IRecurringEvolutionJobPlugin>())
+            // "RunJobsOnSchedule" false leaves jobs to run only on request.
+            foreach (var job in PluginManager.Get<IRecurringEvolutionJobPlugin>().Where(j => _settings["RunJobsOnSchedule"] != "false"))
             {
                 var interval = job.DefaultSchedule.Interval;
                 _jobTimers.Add(new Timer(_ => RunJob(job, false), null, interval, interval));
@@ -447,7 +459,7 @@ namespace Valbeto.Evolution.Platform
                 catch (TargetInvocationException ex)
                 {
                     // What an extension's property throws reaches the caller as it was thrown.
-                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    ExceptionDispatchInfo.Capture(ex.GetBaseException()).Throw();
                     throw;
                 }
             }

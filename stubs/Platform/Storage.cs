@@ -236,7 +236,6 @@ namespace Valbeto.Evolution.Extensibility.Storage.Version1
                 {
                     Directory.Delete(StoreFolder, true);
                 }
-                Events.OnAfterDelete(_fileStoreKey, "", "");
             }
 
             public void Delete(string path)
