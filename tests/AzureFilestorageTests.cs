@@ -6,9 +6,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Web.Hosting;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Shared.Protocol;
@@ -36,15 +35,9 @@ namespace Valbeto.Tests
 
         public AzuriteFixture()
         {
-            // Under Mono, System.Web's first use (ContainerInitalizer reads HostingEnvironment.IsHosted)
-            // installs a web configuration system that, in the test host's AppDomain, no longer reads
-            // Valbeto.Tests.dll.config, so the job would find no connection string: put the client one back.
-            _ = HostingEnvironment.IsHosted;
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            if (configSystem?.GetValue(null)?.GetType().FullName == "System.Web.Configuration.HttpConfigurationSystem")
-            {
-                configSystem.SetValue(null, Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-            }
+            // The platform keeps the application's configuration once System.Web is in use (see
+            // PlatformHost), which ContainerInitalizer is before any platform starts here.
+            RuntimeHelpers.RunClassConstructor(typeof(PlatformHost).TypeHandle);
             ConnectionString = ConfigurationManager.ConnectionStrings["AzureFilestorageContainer"].ConnectionString;
             var endpoint = CloudStorageAccount.Parse(ConnectionString).BlobEndpoint;
             var root = AppDomain.CurrentDomain.BaseDirectory;

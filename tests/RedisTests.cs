@@ -141,7 +141,7 @@ namespace Valbeto.Tests
         private static async Task<RedisClient> LostConnectionClient()
         {
             var client = Client(RedisServerFixture.LostServerPort);
-            var controller = new Controller();
+            var controller = new MessageBusRecorder();
             var server = RedisServerFixture.StartServer(RedisServerFixture.LostServerPort);
             try
             {
@@ -158,28 +158,6 @@ namespace Valbeto.Tests
         }
 
         private static byte[] Bytes(string s) => Encoding.UTF8.GetBytes(s);
-
-        private class Controller : IMessageBusController
-        {
-            private readonly List<string> _events = new List<string>();
-
-            public IList<string> Events
-            {
-                get { lock (_events) return _events.ToList(); }
-            }
-
-            private void Add(string e)
-            {
-                lock (_events) _events.Add(e);
-            }
-
-            public void Connecting() => Add("Connecting");
-            public void Connected() => Add("Connected");
-            public void Disconnecting() => Add("Disconnecting");
-            public void Disconnected() => Add("Disconnected");
-            public void Received(string data) => Add("Received " + data);
-            public void Faulted(Exception ex = null) => Add("Faulted");
-        }
 
         [Theory]
         [InlineData(true, true)]
@@ -216,7 +194,7 @@ namespace Valbeto.Tests
         [Fact]
         public async Task MessageBus_message_published_on_one_node_reaches_the_other_nodes()
         {
-            var nodes = Enumerable.Range(0, 3).Select(_ => Tuple.Create(Client(RedisServerFixture.Port), new Controller())).ToList();
+            var nodes = Enumerable.Range(0, 3).Select(_ => Tuple.Create(Client(RedisServerFixture.Port), new MessageBusRecorder())).ToList();
             try
             {
                 foreach (var node in nodes)

@@ -92,7 +92,7 @@ namespace Valbeto.Tests
             var connectionString = NewNamespace();
             var log = new PlatformLog();
             var nodes = new[] { "node1", "node2" }
-                .Select(subscription => Tuple.Create(new ServiceBusClient(connectionString, "topic", subscription, 10, 20, log, log), new ServiceBusRecorder()))
+                .Select(subscription => Tuple.Create(new ServiceBusClient(connectionString, "topic", subscription, 10, 20, log, log), new MessageBusRecorder()))
                 .ToList();
             nodes.ForEach(node => node.Item1.ConnectAsync(node.Item2, CancellationToken.None));
             ServiceBusHelperTests.WaitUntil(() => nodes.All(node => node.Item2.Events.Contains("Connected")));
@@ -112,7 +112,7 @@ namespace Valbeto.Tests
             var folder = connectionString.Substring(connectionString.IndexOf("Folder=") + 7);
             File.WriteAllText(folder, "");
             var log = new PlatformLog();
-            var recorder = new ServiceBusRecorder();
+            var recorder = new MessageBusRecorder();
             var client = new ServiceBusClient(connectionString, "topic", "node", 10, 20, log, log);
             client.ConnectAsync(recorder, CancellationToken.None);
             ServiceBusHelperTests.WaitUntil(() => recorder.Events.Count(e => e == "Faulted") >= 2);
@@ -246,32 +246,6 @@ namespace Valbeto.Tests
             public string GetString(string key) => this[key];
             public int? GetInt(string key) => int.TryParse(this[key], out var value) ? value : (int?)null;
             public bool? GetBool(string key) => null;
-        }
-    }
-
-    /// <summary>Stands for the platform's controller of a node.</summary>
-    internal class ServiceBusRecorder : IMessageBusController
-    {
-        private readonly List<string> _events = new List<string>();
-
-        public IList<string> Events
-        {
-            get { lock (_events) return _events.ToList(); }
-        }
-
-        public void Connecting() => Add("Connecting");
-        public void Connected() => Add("Connected");
-        public void Disconnecting() => Add("Disconnecting");
-        public void Disconnected() => Add("Disconnected");
-        public void Received(string data) => Add("Received " + data);
-        public void Faulted(Exception ex = null) => Add("Faulted");
-
-        private void Add(string callback)
-        {
-            lock (_events)
-            {
-                _events.Add(callback);
-            }
         }
     }
 }
