@@ -1,3 +1,5 @@
+// The platform's Valbeto.Evolution.Extensibility.Sockets.Version2 interface, part of the platform
+// stand-in: the project held it as its own (003), moved here so one type serves both buses.
 using System;
 
 namespace Valbeto.Evolution.Extensibility.Sockets.Version2

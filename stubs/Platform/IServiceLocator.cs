@@ -1,3 +1,5 @@
+// The platform's Valbeto.Evolution.Extensibility.Version1 interface, part of the platform stand-in:
+// the project held it as its own (004), moved here so one type serves every part.
 using System;
 
 namespace Valbeto.Evolution.Extensibility.Version1
