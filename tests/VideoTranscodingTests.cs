@@ -17,6 +17,7 @@ using Valbeto.Evolution.Extensibility.UI.Version1;
 using Valbeto.Evolution.Extensibility.Version1;
 using Valbeto.Evolution.Platform;
 using Valbeto.Evolution.VideoTranscoding;
+using SortOrder = Valbeto.Evolution.VideoTranscoding.SortOrder;
 using Xunit;
 
 namespace Valbeto.Tests
@@ -409,6 +410,63 @@ namespace Valbeto.Tests
             var runner = new Runner("ffmpeg", new Dictionary<string, string> { { "i", "\"in.mp4\"" }, { "y", "" }, { "", "\"out.mp4\"" } });
             var arguments = typeof(Runner).GetMethod("GetArgumentString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(runner, null);
             Assert.Equal("-i \"in.mp4\" -y  \"out.mp4\" ", arguments);
+        }
+
+        [Fact]
+        public void DataProvider_lists_by_status_in_pages_oldest_or_newest_first()
+        {
+            var names = new[] { "page1.mp4", "page2.mp4", "page3.mp4" };
+            foreach (var name in names)
+            {
+                var video = Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "paging", FileName = name, ContentLength = 1 });
+                video.Status = FileStatus.Timeout;
+                Data.Update(video);
+                Thread.Sleep(20);
+            }
+            string[] Page(int? index, int? size, SortOrder order) => Data.List(FileStatus.Timeout, index, size, order).Select(v => v.FileName).ToArray();
+
+            Assert.Equal(names.Take(2), Page(0, 2, SortOrder.Ascending));
+            Assert.Equal(names.Skip(2), Page(1, 2, SortOrder.Ascending));
+            Assert.Equal(Enumerable.Reverse(names), Page(0, 3, SortOrder.Descending));
+            Assert.Empty(Page(null, 2, SortOrder.Ascending));
+            Assert.Empty(Data.List(FileStatus.Converting, 0, 100));
+            Assert.True(Data.List(null, 0, 1000).Count(v => v.Path == "paging") == 3);
+            Service.Delete(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "paging" });
+        }
+
+        [Fact]
+        public void DataProvider_find_or_create_keeps_the_row_until_its_content_length_changes()
+        {
+            var created = Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "length", FileName = "length.mp4", ContentLength = 10, UserId = MemberId });
+            Assert.Equal(FileStatus.NotConverted, created.Status);
+            created.Status = FileStatus.Converted;
+            created.Width = 160;
+            created.BitRate = 1536;
+            Data.Update(created);
+
+            var same = Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "length", FileName = "length.mp4", ContentLength = 10 });
+            Assert.Equal(new object[] { FileStatus.Converted, 160, MemberId }, new object[] { same.Status, same.Width, same.UserId });
+
+            var reset = Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "length", FileName = "length.mp4", ContentLength = 20 });
+            Assert.Equal(new object[] { FileStatus.NotConverted, 20L, null, null, null }, new object[] { reset.Status, reset.ContentLength, reset.Width, reset.BitRate, reset.TranscodingProgress });
+            Service.Delete(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "length", FileName = "length.mp4" });
+        }
+
+        [Theory]
+        [InlineData("media", "gone", null)]
+        [InlineData(null, null, "media.gone")]
+        [InlineData(null, null, null)]
+        public void DataProvider_deletes_by_source_by_transcoded_path_or_by_file_name(string sourceStore, string sourcePath, string transcodedPath)
+        {
+            Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "gone", FileName = "gone.mp4", ContentLength = 1 });
+            Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "kept", FileName = "kept.mp4", ContentLength = 1 });
+
+            Data.Delete(new VideoQuery { SourceFileStoreKey = sourceStore, SourcePath = sourcePath, TranscodedFilePath = transcodedPath, FileName = "gone.mp4" });
+
+            Assert.Null(Data.Get(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "gone", FileName = "gone.mp4" }));
+            Assert.NotNull(Data.Get(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "kept", FileName = "kept.mp4" }));
+            Assert.NotNull(Data.Get(new VideoQuery { TranscodedFilePath = "kept", FileName = "kept.mp4" }));
+            Service.Delete(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "kept", FileName = "kept.mp4" });
         }
 
         private class ViewerOptions : IFileViewerOptions

@@ -170,7 +170,10 @@ namespace Valbeto.Evolution.Platform
                 (plugin as IMessageBus)?.SetController(new MessageBusController(this, (IMessageBus)plugin));
                 (plugin as INotificationType)?.SetController(new NotificationController(this, (INotificationType)plugin));
                 (plugin as ITranslatablePlugin)?.SetController(new TranslationController(((ITranslatablePlugin)plugin).DefaultTranslations));
-                Write($"Plugin given its controllers: {plugin.Name}");
+                if (plugin is IScriptablePlugin || plugin is ISocket || plugin is IMessageBus || plugin is INotificationType || plugin is ITranslatablePlugin)
+                {
+                    Write($"Plugin given its controllers: {plugin.Name}");
+                }
             }
 
             foreach (var plugin in enabled)
