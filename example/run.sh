@@ -6,7 +6,6 @@ for f in "$@"; do set -- "$@" "$(realpath "$f")"; shift; done
 cd "$(dirname "$0")"
 OUT=bin/Debug/net48
 dotnet build -v q -nologo Example.csproj >/dev/null
-export MONO_IOMAP=all
 mkdir -p example-data
 redis-server --port 16380 --bind 127.0.0.1 --save "" --appendonly no >example-data/redis.log 2>&1 &
 REDIS=$!
