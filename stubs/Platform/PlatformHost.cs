@@ -59,7 +59,7 @@ namespace Valbeto.Evolution.Platform
             // of the application's. The plugins read the application's, so it is put back.
             var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
             var original = configSystem?.GetValue(null);
-            var hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+            _ = System.Web.Hosting.HostingEnvironment.IsHosted;
             configSystem?.SetValue(null, original);
         }
 
@@ -92,7 +92,6 @@ namespace Valbeto.Evolution.Platform
             Common.Services.Registered[typeof(IDistributedLockService)] = services;
             Common.Services.Registered[typeof(IAdministrativePanelService)] = services;
             Common.Services.Registered[typeof(ISocketMessageBusDiagnosticService)] = services;
-            Diagnostics = services.Diagnostics;
 
             CentralizedFileStorage.Root = Path.Combine(dataFolder, "filestorage");
             CentralizedFileStorage.Events = new CentralizedFileEvents();
@@ -227,8 +226,6 @@ namespace Valbeto.Evolution.Platform
                 Monitor.Exit(job);
             }
         }
-
-        internal List<Tuple<CoreServices.Sockets.Model.SocketMessageBusDiagnosticAction, Type>> Diagnostics { get; private set; }
 
         /// <summary>Stops jobs and background work, and disposes the plugins.</summary>
         public void Dispose()
