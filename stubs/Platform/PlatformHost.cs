@@ -40,7 +40,6 @@ namespace Valbeto.Evolution.Platform
     {
         private readonly NameValueCollection _settings;
         private readonly List<IPlugin> _plugins = new List<IPlugin>();
-        private readonly List<Timer> _jobTimers = new List<Timer>();
         private readonly Dictionary<string, SocketMessageBus> _sockets = new Dictionary<string, SocketMessageBus>();
         private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
         private IMessageBus _messageBus;
@@ -70,6 +69,11 @@ namespace Valbeto.Evolution.Platform
 
         public static PlatformHost Start(NameValueCollection settings, params Assembly[] pluginAssemblies)
         {
+            // A web host's settings raise the thread pool's minimum (minWorkerThreads): Mono's pool
+            // grows slowly while ffmpeg keeps the CPUs busy, and work blocked on it (a job's
+            // conversion) would hold up the rest, such as a cancel from the message bus.
+            ThreadPool.GetMinThreads(out var workers, out var ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 50), Math.Max(ports, 50));
             var host = new PlatformHost(settings);
             host.Run(pluginAssemblies);
             return host;
@@ -198,11 +202,19 @@ namespace Valbeto.Evolution.Platform
             }
             PluginManager.RaiseAfterInitialization();
 
-            // "RunJobsOnSchedule" false leaves jobs to run only on request.
+            // "RunJobsOnSchedule" false leaves jobs to run only on request. As the platform's job
+            // service does, each job runs on a thread of its own, not on the thread pool.
+            var stopping = TaskUtility.Stopping.Token;
             foreach (var job in PluginManager.Get<IRecurringEvolutionJobPlugin>().Where(j => _settings["RunJobsOnSchedule"] != "false"))
             {
                 var interval = job.DefaultSchedule.Interval;
-                _jobTimers.Add(new Timer(_ => RunJob(job, false), null, interval, interval));
+                new Thread(() =>
+                {
+                    while (!stopping.WaitHandle.WaitOne(interval))
+                    {
+                        RunJob(job, false);
+                    }
+                }) { IsBackground = true, Name = job.Name }.Start();
             }
         }
 
@@ -230,7 +242,6 @@ namespace Valbeto.Evolution.Platform
         /// <summary>Stops jobs and background work, and disposes the plugins.</summary>
         public void Dispose()
         {
-            _jobTimers.ForEach(t => t.Dispose());
             TaskUtility.Stopping.Cancel();
             foreach (var plugin in _plugins.OfType<IDisposable>())
             {
