@@ -225,6 +225,23 @@ namespace Valbeto.Tests
             Assert.Empty(Outputs(TranscoderFixture.Plain, "media", "removed.mp4"));
         }
 
+        [Fact]
+        public void Deleting_a_video_leaves_the_outputs_of_videos_with_a_like_name()
+        {
+            var outputs = CentralizedFileStorage.GetFileStore(TranscoderFixture.Plain);
+            foreach (var name in new[] { "trip.mp4.jpg", "trip2.mp4.jpg", "trip.Final.MOV.mp4" })
+            {
+                outputs.AddUpdateFile("media.uploads", name, new MemoryStream(new byte[1]));
+            }
+            Upload("media", "trip.mp4");
+            CentralizedFileStorage.GetFileStore("media").Delete("uploads", "trip.mp4");
+            Forget("media", "trip.mp4");
+
+            Assert.Null(outputs.GetFile("media.uploads", "trip.mp4.jpg"));
+            Assert.NotNull(outputs.GetFile("media.uploads", "trip2.mp4.jpg"));
+            Assert.NotNull(outputs.GetFile("media.uploads", "trip.Final.MOV.mp4"));
+        }
+
         [Theory]
         [InlineData("media", "notes.txt", false)]
         [InlineData("media", "noextension", false)]

@@ -66,8 +66,8 @@ namespace Valbeto.Evolution.VideoTranscoding
         }
 
         /// <summary>
-        /// With no file name the whole path is deleted. Otherwise every file whose name begins with
-        /// the text before the first '.' is removed, which covers all transcoded extensions.
+        /// With no file name the whole path is deleted. Otherwise the transcoded copies of that file
+        /// ("{fileName}.{extension}") are removed, whatever their extension.
         /// Failures are written to the console and not rethrown.
         /// </summary>
         private void DeleteFiles(string fileStoreKey, string path, string fileName)
@@ -81,7 +81,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                 }
 
                 foreach (var file in CentralizedFileStorage.GetFileStore(fileStoreKey).GetFiles(path, PathSearchOption.AllPaths))
-                    if (file.FileName.StartsWith(fileName.Split('.').FirstOrDefault()))
+                    if (file.FileName.StartsWith(fileName) && file.FileName.LastIndexOf('.') == fileName.Length)
                         CentralizedFileStorage.GetFileStore(fileStoreKey).Delete(path, file.FileName);
             }
             catch (Exception e)
