@@ -300,6 +300,8 @@ namespace Valbeto.Tests
             Assert.Contains("\"MimeType\":\"video/webm\"", html);
             Assert.Equal(FileViewerMediaType.Image, Plugin.GetMediaType(file, new ViewerOptions(FileViewerViewType.Inline, 0)));
             Assert.Equal(FileViewerMediaType.Video, Plugin.GetMediaType(file, new ViewerOptions(FileViewerViewType.Stream, 0)));
+            Plugin.Render(file, new ViewerOptions(FileViewerViewType.Thumbnail, 0));
+            Assert.Equal(FileStatus.Converted, Stored("media", "viewed.mp4").Status);
 
             foreach (var output in Outputs(TranscoderFixture.Plain, "media", "viewed.mp4"))
             {

@@ -577,8 +577,9 @@ namespace Valbeto.Evolution.VideoTranscoding
 
                 if (v?.Status == FileStatus.Converted)
                 {
-                    // A missing width or height is passed as 0.
-                    var renderableVideo = _renderingService.GetRenderableVideo(v, options.ViewType, options.Width.GetValueOrDefault(), options.Height.GetValueOrDefault());
+                    // A missing width or height is passed as 0. The stream view is asked for, as
+                    // only it lists the video outputs.
+                    var renderableVideo = _renderingService.GetRenderableVideo(v, FileViewerViewType.Stream, options.Width.GetValueOrDefault(), options.Height.GetValueOrDefault());
 
                     /* If for whatever reason a video has the status FileStatus.Converted but no video files could be obtained
                      * from the videos directory, then we want to requeue it for transcoding.
