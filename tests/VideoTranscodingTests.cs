@@ -356,10 +356,12 @@ namespace Valbeto.Tests
             Upload("media", "cancelled.mp4", _fixture.LongClip);
             var run = Task.Run(() => RunJob());
             WaitForMp4Pass("cancelled.mp4");
+            Assert.Empty(panel.CancelConvert("media", "uploads", "other.mp4").Errors);
             Assert.Empty(panel.CancelConvert("media", "uploads", "cancelled.mp4").Errors);
             Assert.True(run.Wait(60000));
             Assert.Empty(Outputs(TranscoderFixture.Plain, "media", "cancelled.mp4"));
             Assert.Null(Stored("media", "cancelled.mp4"));
+            Assert.Contains(_fixture.Host.Log.Entries, e => e.Contains("Transcoding canceled by user request. (cancelled.mp4"));
         }
 
         [Fact]

@@ -84,12 +84,10 @@ namespace Valbeto.Evolution.VideoTranscoding
 
             EventHandler<BusMessageReceivedEventArgs> handler = null;
 
-            // The handler unsubscribes itself on its first message, so a non-cancel message or a
-            // cancel for another video also stops it listening for later ones.
+            // The handler unsubscribes itself once a cancel for this video arrives; other
+            // messages leave it listening.
             handler = (sender, e) =>
             {
-                (_socketController?.MessageBus).Received -= handler;
-
                 if (e.MessageName != MESSAGE_CANCEL) return;
 
                 var cancelquery = ParseCancellationQuery(e.MessageData);
@@ -102,6 +100,8 @@ namespace Valbeto.Evolution.VideoTranscoding
                     && cancelquery.Path == context?.Video?.Path
                     && cancelquery.FileName == context?.Video?.FileName)
                 {
+                    (_socketController?.MessageBus).Received -= handler;
+
                     foreach (var transcoder in transcoders)
                     {
                         transcoder?.ForceExit();
