@@ -45,9 +45,7 @@ namespace Valbeto.Tests
             { Plugin + "MaxWidth", "160" },
             { Plugin + "MaxHeight", "120" },
             { Plugin + "PosterSecond", "1" },
-            { Plugin + "SupportWebM", "true" },
-            // A stopped ffmpeg run still waits this long for the end of its output under Mono.
-            { Plugin + "EncodingTimeout", "15" }
+            { Plugin + "SupportWebM", "true" }
         };
 
         public TranscoderFixture()

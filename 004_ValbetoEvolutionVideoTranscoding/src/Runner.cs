@@ -42,11 +42,11 @@ namespace Valbeto.Evolution.VideoTranscoding
 
             var tcs = new TaskCompletionSource<string>();
 
-            // On cancellation the process is killed and the task faults with
-            // OperationCanceledException instead of being marked canceled.
+            // On cancellation the task faults with OperationCanceledException instead of being
+            // marked canceled, before the process is killed and the ends of its streams arrive.
             cancellationToken.Register(() => {
-                ForceExit();
                 tcs.TrySetException(new OperationCanceledException($"{Command} execution canceled."));
+                ForceExit();
             });
 
             try
@@ -138,10 +138,13 @@ namespace Valbeto.Evolution.VideoTranscoding
             }
         }
 
+        /// <summary>
+        /// Kills the process only: disposing it here would drop the ends of its streams, which
+        /// RunAsync still waits for. RunAsync disposes it when the run ends.
+        /// </summary>
         public void ForceExit()
         {
             _process?.Kill();
-            _process?.Dispose();
         }
 
         string GetArgumentString()
