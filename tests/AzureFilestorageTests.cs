@@ -134,7 +134,7 @@ namespace Valbeto.Tests
             var connectionString = $"BlobEndpoint={account.BlobEndpoint};BlobSecondaryEndpoint=http://127.0.0.1:1/devstoreaccount1-secondary;AccountName=devstoreaccount1;AccountKey={account.Credentials.ExportBase64EncodedKey()}";
             using (var host = StartPlatform())
             {
-                var container = ContainerInitalizer.GetContainer(connectionString, new FileStoreData("azuretests.first", SecuredLevel.PerFile, 3, 12), out var wasCreated);
+                var container = ContainerInitalizer.GetContainer(connectionString, new FileStoreData("AzureTests.First", SecuredLevel.PerFile, 3, 12), out var wasCreated);
 
                 Assert.True(wasCreated);
                 Assert.Equal("azuretests-first", container.Name);

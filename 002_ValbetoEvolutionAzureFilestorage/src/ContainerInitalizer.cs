@@ -129,9 +129,9 @@ namespace Valbeto.Evolution.Azure.Filestorage
 
 		internal static string MakeSafeContainerName(string fileStoreKey)
 		{
-			// Doubling dashes before turning dots into dashes keeps keys apart. For example, "a.b"
-			// becomes "a-b" and "a-b" becomes "a--b".
-			return WebUtility.UrlEncode(fileStoreKey.Replace("-", "--").Replace(".", "-"));
+			// Container names are lower case. Doubling dashes before turning dots into dashes keeps
+			// keys apart. For example, "A.b" becomes "a-b" and "a-b" becomes "a--b".
+			return WebUtility.UrlEncode(fileStoreKey.ToLowerInvariant().Replace("-", "--").Replace(".", "-"));
 		}
 
 		#endregion
