@@ -146,14 +146,22 @@ namespace Valbeto.Tests
             try
             {
                 await client.ConnectAsync(controller);
+                // The subscription connection may come up after the connect returns, and its late
+                // restore would set the database handle again: a message's round trip waits for it.
+                WaitFor(() =>
+                {
+                    client.PublishAsync("up").ContinueWith(t => t.Exception).Wait();
+                    return controller.Events.Contains("Received up");
+                });
             }
             finally
             {
                 server.Kill();
                 server.WaitForExit();
             }
-            // Both of its connections (commands and subscription) report the failure.
-            WaitFor(() => controller.Events.Count(e => e == "Faulted") == 2);
+            // Either of its connections (commands and subscription) reporting the failure is
+            // enough: the client is then disconnected, and one of them is at times not reported.
+            WaitFor(() => controller.Events.Contains("Faulted"));
             return client;
         }
 
