@@ -291,6 +291,20 @@ namespace Valbeto.Tests
         }
 
         [Fact]
+        public void Cache_remove_by_several_tags_leaves_the_other_keys_in_their_tags()
+        {
+            using (StartNode())
+            {
+                var cache = PluginManager.Get<RedisDistributedCacheProvider>().Single();
+                cache.Put("a", Bytes("a"), new[] { "t1", "t2" }, null);
+                cache.Put("b", Bytes("b"), new[] { "t1" }, null);
+                cache.RemoveByTags(new[] { "t1", "t2" });
+                cache.RemoveByTags(new[] { "t1" });
+                Assert.Null(cache.Get("b"));
+            }
+        }
+
+        [Fact]
         public void Cache_clear_removes_every_entry()
         {
             using (StartNode())

@@ -264,11 +264,14 @@ namespace Valbeto.Evolution.Redis.Implementation
         {
           // intersect sets to remove entries referenced by more than one tag
           var intersectingSetNames = tags.Select(t => (RedisKey)t).ToArray();
-          // Holds only keys tagged with every given tag; the tag sets themselves are then deleted.
+          // Holds only keys tagged with every given tag; only those keys then leave the tag sets.
           countToDelete = database.SetCombineAndStore(SetOperation.Intersect, tempKey, intersectingSetNames);
 
-          // remove the sets that supported the intersection
-          database.KeyDelete(intersectingSetNames);
+          // remove the intersecting keys from the sets that supported the intersection
+          foreach (var setName in intersectingSetNames)
+          {
+            database.SetCombineAndStore(SetOperation.Difference, setName, setName, tempKey);
+          }
         }
         else
         {
