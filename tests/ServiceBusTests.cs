@@ -217,17 +217,18 @@ namespace Valbeto.Tests
         }
 
         [Fact]
-        public void TaskQueue_runs_queued_work_in_order()
+        public void TaskQueue_runs_queued_work_in_order_past_a_failed_task()
         {
             var queue = new TaskQueue();
             var order = new List<int>();
             var tasks = new[]
             {
                 queue.EnqueueAsync(async () => { await Task.Delay(200); order.Add(1); }),
-                queue.EnqueueAsync(() => { order.Add(2); return Task.CompletedTask; }),
+                queue.EnqueueAsync(() => { order.Add(2); return Task.FromException(new InvalidOperationException()); }),
                 queue.EnqueueAsync(() => { order.Add(3); return Task.CompletedTask; })
             };
-            Task.WaitAll(tasks);
+            Assert.True(tasks[2].Wait(5000));
+            Assert.True(tasks[1].IsFaulted);
             Assert.Equal(new[] { 1, 2, 3 }, order);
         }
 

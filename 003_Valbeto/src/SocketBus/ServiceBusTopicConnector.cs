@@ -81,11 +81,18 @@ namespace SocketBus
 					}
 				}
 
-				// create the topic client
-				_topicClient = TopicClient.CreateFromConnectionString(_connectionString, TopicName);
+				// create the topic client, once, when concurrent first calls get here together
+				lock (_topicInitalisationLock)
+				{
+					if (_topicClient == null)
+					{
+						var topicClient = TopicClient.CreateFromConnectionString(_connectionString, TopicName);
 
-				// set the client retry policy
-				_topicClient.RetryPolicy = _retryPolicy;
+						// set the client retry policy
+						topicClient.RetryPolicy = _retryPolicy;
+						_topicClient = topicClient;
+					}
+				}
 			}
 
 			// return the client

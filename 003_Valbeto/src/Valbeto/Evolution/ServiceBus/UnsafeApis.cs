@@ -75,6 +75,8 @@ namespace Valbeto.Evolution.ServiceBus
                         }).Where(n => n.GroupingKey.StartsWith(notificationKey) && !n.IsResolved)
                         .ToList();
 
+            if (notifications == null) return;
+
             foreach (var notification in notifications)
             {
                 systemNotificationService.Update(notification.Id, true);

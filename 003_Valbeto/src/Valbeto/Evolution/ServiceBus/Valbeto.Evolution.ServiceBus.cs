@@ -144,7 +144,10 @@ namespace Valbeto.Evolution.ServiceBus
             // Machine name plus process id gives each server process its own subscription, so
             // every process receives every message on the topic. A restarted process gets a new id
             // and therefore a new subscription name.
-            return $"{Environment.MachineName}_{Process.GetCurrentProcess().Id}";
+            using (var process = Process.GetCurrentProcess())
+            {
+                return $"{Environment.MachineName}_{process.Id}";
+            }
         }
     }
 
@@ -197,6 +200,11 @@ namespace Valbeto.Evolution.ServiceBus
             {
                 _timer.Stop();
                 _timer.Enabled = false;
+            }
+            // Items still queued are never sent; their callers see the send canceled.
+            while (_queue.TryDequeue(out var item))
+            {
+                item.CompletionSource?.TrySetCanceled();
             }
         }
 
@@ -317,10 +325,9 @@ namespace Valbeto.Evolution.ServiceBus
         {
             lock (_lockObj)
             {
-                // With OnlyOnRanToCompletion, if the previous task faults or is canceled, this
-                // continuation is canceled without running taskFunc. Every task queued after it is
-                // then canceled too.
-                var resultTask = _lastQueuedTask.ContinueWith(_ => taskFunc(), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
+                // taskFunc runs once the previous task has ended, whether it completed, faulted or
+                // was canceled, so one failed task does not stop the ones queued after it.
+                var resultTask = _lastQueuedTask.ContinueWith(_ => taskFunc()).Unwrap();
                 _lastQueuedTask = resultTask;
                 return resultTask;
             }
