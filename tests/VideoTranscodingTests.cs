@@ -61,8 +61,13 @@ namespace Valbeto.Tests
 
         private string MakeClip(string name, int seconds, int rate)
         {
+            return MakeFile(name, $"-f lavfi -i testsrc=duration={seconds}:size=320x240:rate={rate} -f lavfi -i sine=duration={seconds} -shortest -c:v mpeg4 -c:a aac");
+        }
+
+        public string MakeFile(string name, string inputAndOutputOptions)
+        {
             var path = Path.Combine(Folder, name);
-            var args = $"-y -f lavfi -i testsrc=duration={seconds}:size=320x240:rate={rate} -f lavfi -i sine=duration={seconds} -shortest -c:v mpeg4 -c:a aac \"{path}\"";
+            var args = $"-y {inputAndOutputOptions} \"{path}\"";
             using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", args) { UseShellExecute = false, RedirectStandardError = true }))
             {
                 ffmpeg.StandardError.ReadToEnd();
@@ -254,13 +259,52 @@ namespace Valbeto.Tests
         }
 
         [Fact]
-        public void A_file_ffmpeg_cannot_read_ends_in_error()
+        public void A_file_ffmpeg_cannot_read_or_that_has_no_video_ends_in_error()
         {
             var bad = Path.Combine(_fixture.Folder, "bad.mp4");
             File.WriteAllBytes(bad, Enumerable.Repeat((byte)7, 4096).ToArray());
             Upload("media", "bad.mp4", bad);
+            Upload("media", "sound.mp4", _fixture.MakeFile("sound.mp4", "-f lavfi -i sine=duration=2 -c:a aac"));
             RunJob();
-            Assert.Equal(FileStatus.Error, Stored("media", "bad.mp4").Status);
+            foreach (var name in new[] { "bad.mp4", "sound.mp4" })
+            {
+                Assert.Equal(FileStatus.Error, Stored("media", name).Status);
+                Assert.Contains(_fixture.Host.Log.Entries, e => e.Contains("Could not process the source video: " + name));
+            }
+        }
+
+        [Fact]
+        public void A_stream_whose_probe_gives_no_duration_is_converted()
+        {
+            Upload("media", "raw.m4v", _fixture.MakeFile("raw.m4v", "-f lavfi -i testsrc=duration=2:size=320x240:rate=10 -c:v mpeg4 -f m4v"));
+            RunJob();
+            var video = Stored("media", "raw.m4v");
+            Assert.Equal(FileStatus.Converted, video.Status);
+            Assert.InRange(video.TranscodingProgress.Value, 0, 1);
+        }
+
+        [Theory]
+        [InlineData(false, FileStatus.Error)]
+        [InlineData(true, FileStatus.Timeout)]
+        public void Passes_that_give_no_output_or_time_out_before_one_completes_leave_the_video_unconverted(bool timedOutPass, FileStatus expected)
+        {
+            var service = ServiceLocator.Services.Get<ITranscodingService>();
+            var registrar = typeof(TranscodingService).GetField("_transcoderRegistrar", BindingFlags.NonPublic | BindingFlags.Instance);
+            var original = registrar.GetValue(service);
+            var notified = _fixture.Host.Notifications.Notifications.Count;
+            Upload("media", "passes.mp4");
+            registrar.SetValue(service, new Registrar(timedOutPass ? new ITranscoder[] { new TimedOutTranscoder(), new JpgTranscoder() } : new ITranscoder[0]));
+            try
+            {
+                RunJob();
+            }
+            finally
+            {
+                registrar.SetValue(service, original);
+            }
+            Assert.Equal(expected, Stored("media", "passes.mp4").Status);
+            Assert.Equal(notified, _fixture.Host.Notifications.Notifications.Count);
+            Forget("media", "passes.mp4");
         }
 
         [Fact]
@@ -392,10 +436,11 @@ namespace Valbeto.Tests
             })
             {
                 var leaver = users.CreateUser(name).Id.Value;
-                Data.FindOrCreate(new Video { FileStoreKey = "media", Path = "users", FileName = fileName, UserId = leaver });
+                Service.FindOrCreate(new Video { FileStoreKey = "media", Path = "users", FileName = fileName, UserId = leaver });
                 users.DeleteUser(leaver, reassignTo);
                 var video = Data.Get(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "users", FileName = fileName });
                 Assert.Equal(expected, video?.UserId);
+                Assert.NotEqual(leaver, Service.FindOrCreate(new Video { FileStoreKey = "media", Path = "users", FileName = fileName }).UserId);
             }
         }
 
@@ -429,6 +474,28 @@ namespace Valbeto.Tests
             var runner = new Runner("ffmpeg", new Dictionary<string, string> { { "i", "\"in.mp4\"" }, { "y", "" }, { "", "\"out.mp4\"" } });
             var arguments = typeof(Runner).GetMethod("GetArgumentString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(runner, null);
             Assert.Equal("-i \"in.mp4\" -y  \"out.mp4\" ", arguments);
+        }
+
+        [Fact]
+        public async Task Runner_returns_the_whole_output_with_its_empty_lines()
+        {
+            using (var runner = new Runner("/bin/sh", new Dictionary<string, string> { { "c", "\"echo a; echo; echo b\"" } }))
+            {
+                Assert.Equal("a\n\nb\n", await runner.RunAsync(30));
+            }
+        }
+
+        [Fact]
+        public void Stream_backed_local_files_of_one_name_keep_their_own_content()
+        {
+            using (var first = new LocalFile(new MemoryStream(new byte[] { 1 }), "same.mp4"))
+            using (var second = new LocalFile(new MemoryStream(new byte[] { 2 }), "same.mp4"))
+            {
+                var secondPath = second.FilePath;
+                Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(first.FilePath));
+                first.Dispose();
+                Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(secondPath));
+            }
         }
 
         [Fact]
@@ -484,8 +551,30 @@ namespace Valbeto.Tests
 
             Assert.Null(Data.Get(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "gone", FileName = "gone.mp4" }));
             Assert.NotNull(Data.Get(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "kept", FileName = "kept.mp4" }));
-            Assert.NotNull(Data.Get(new VideoQuery { TranscodedFilePath = "kept", FileName = "kept.mp4" }));
+            Assert.NotNull(Data.Get(new VideoQuery { TranscodedFilePath = "media.kept", FileName = "kept.mp4" }));
             Service.Delete(new VideoQuery { SourceFileStoreKey = "media", SourcePath = "kept", FileName = "kept.mp4" });
+        }
+
+        private class Registrar : ITranscoderRegistrar
+        {
+            private readonly IList<ITranscoder> _transcoders;
+
+            public Registrar(IList<ITranscoder> transcoders)
+            {
+                _transcoders = transcoders;
+            }
+
+            public IList<ITranscoder> GetAvailable() => _transcoders;
+        }
+
+        private class TimedOutTranscoder : ITranscoder
+        {
+            public Task TranscodeAsync(string input, string output, MetaData metaData, Valbeto.Evolution.VideoTranscoding.Configuration configuration, Action<TranscodingEventArgs> onProgress, CancellationToken cancellationToken = default) =>
+                throw new RunnerTimeoutException("timed out");
+            public string Extension => "mp4";
+            public void ForceExit() { }
+            public bool IsImage => false;
+            public string MimeType => "video/mp4";
         }
 
         private class ViewerOptions : IFileViewerOptions

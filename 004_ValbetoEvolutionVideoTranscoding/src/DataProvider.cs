@@ -202,18 +202,20 @@ WHERE [FileStoreKey] = @FileStoreKey
 	[TranscodingProgress],
 	[UserId]
 FROM [dbo].[te_VideoTranscoding_Video]
-WHERE [FileName] = @FileName
-	AND [Path] = @Path");
+WHERE [FileName] = @FileName");
 
 			List<SqlParameter> parameters = new List<SqlParameter> { new SqlParameter("@FileName", SqlDbType.NVarChar) { Value = query.FileName } };
 
 			if (!string.IsNullOrEmpty(query.TranscodedFilePath))
 			{
+				// The transcoded file path is FileStoreKey and Path joined by the storage directory
+				// separator, compared as Delete does.
+				sb.Append(" AND (ISNULL(FileStoreKey,'') + '" + CentralizedFileStorage.DirectorySeparator + @"' + ISNULL(Path,'') = @Path)");
 				parameters.Add(new SqlParameter("@Path", SqlDbType.NVarChar) { Value = query.TranscodedFilePath });
 			}
 			else if (!string.IsNullOrEmpty(query.SourceFileStoreKey) && !string.IsNullOrEmpty(query.SourcePath))
 			{
-				sb.Append(" AND [FileStoreKey] = @FileStoreKey");
+				sb.Append(" AND [Path] = @Path AND [FileStoreKey] = @FileStoreKey");
 				parameters.Add(new SqlParameter("@Path", SqlDbType.NVarChar) { Value = query.SourcePath });
 				parameters.Add(new SqlParameter("@FileStoreKey", SqlDbType.NVarChar) { Value = query.SourceFileStoreKey });
 			}

@@ -55,17 +55,20 @@ namespace Valbeto.Evolution.VideoTranscoding
         public Video FindOrCreate(Video video)
         {
             // The key is built from store, path and file name only, so two videos with the same
-            // three values share one cache entry.
+            // three values share one cache entry. It carries the list tag, so changes to many rows
+            // drop it too.
             return CacheService.Get(
                     GetCacheKey(video.FileStoreKey, video.Path, video.FileName),
                     () =>
                     {
-                        // Expire runs only on a cache miss, before the provider may insert a new
-                        // row, so cached lists cannot omit a just-created video.
+                        // Expire runs only on a cache miss, after the provider may have inserted a
+                        // new row, so cached lists cannot omit a just-created video.
+                        var found = _dataProvider.FindOrCreate(video);
                         Expire();
-                        return _dataProvider.FindOrCreate(video);
+                        return found;
                     },
-                    CACHE_SCOPE
+                    CACHE_SCOPE,
+                    new CacheOptions { Tags = () => new[] { TagCacheKey() } }
             );
         }
 
@@ -140,8 +143,8 @@ namespace Valbeto.Evolution.VideoTranscoding
         public void ReassignUserContent(int oldUserId, int newUserId)
         {
             _dataProvider.ReassignUserContent(oldUserId, newUserId);
-            // Many rows may change, and no single key is known, so only the list tag is cleared;
-            // per-video entries stay until they expire.
+            // Many rows may change, and no single key is known, so the list tag is cleared, which
+            // also drops the per-video entries.
             Expire();
         }
 

@@ -94,8 +94,8 @@ namespace Valbeto.Evolution.VideoTranscoding
             var h = (double)Height;
 
             // Gives the bounding size after rotation; a 90 degree turn swaps width and height.
-            Width = (int)Math.Round(Math.Abs(Math.Cos(angle) * w - Math.Sin(angle) * h), 0);
-            Height = (int)Math.Round(Math.Abs(Math.Sin(angle) * w + Math.Cos(angle) * h), 0);
+            Width = (int)Math.Round(Math.Abs(Math.Cos(angle) * w) + Math.Abs(Math.Sin(angle) * h), 0);
+            Height = (int)Math.Round(Math.Abs(Math.Sin(angle) * w) + Math.Abs(Math.Cos(angle) * h), 0);
 
             return this;
         }

@@ -13,8 +13,8 @@ namespace Valbeto.Evolution.VideoTranscoding
         private Stream _fileStream;
 
         /// <summary>
-        /// A stream-backed file is written to the temp folder under its FileName on first access.
-        /// Two files with the same name overwrite each other there.
+        /// A stream-backed file is written to the temp folder on first access, under its FileName
+        /// behind a random prefix, so two files with the same name keep apart there.
         /// </summary>
         public string FilePath
         {
@@ -24,7 +24,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                     && _fileStream != null
                 )
                 {
-                    var tempPath = Path.Combine(Path.GetTempPath(), this.FileName);
+                    var tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + "-" + this.FileName);
 
                     using (var filestream = File.Create(tempPath))
                     {

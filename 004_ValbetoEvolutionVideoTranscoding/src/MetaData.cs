@@ -37,17 +37,22 @@ namespace Valbeto.Evolution.VideoTranscoding
             }
 
             // The first "Duration:" value up to the comma is parsed, e.g. "00:01:30.50" gives 90.5
-            // seconds.
-            meta.Duration = TimeSpan.Parse(_durationRegex.Match(metaDataString).Groups["duration"].Captures[0].Value);
+            // seconds. A missing or "N/A" duration leaves it zero.
+            TimeSpan duration;
+            TimeSpan.TryParse(_durationRegex.Match(metaDataString).Groups["duration"].Value, out duration);
+            meta.Duration = duration;
 
             // The first WxH token of 2 to 4 digits per side is taken as the frame size, e.g.
-            // "1920x1080".
-            var dimensionsArray = _dimensionsRegex.Match(metaDataString).Groups["dimensions"].Captures[0].Value.Split('x');
-            meta.Dimensions = new Dimensions()
+            // "1920x1080". Without one, such as for audio alone, Dimensions stays null.
+            var dimensionsArray = _dimensionsRegex.Match(metaDataString).Groups["dimensions"].Value.Split('x');
+            if (dimensionsArray.Length == 2)
             {
-                Width = int.Parse(dimensionsArray[0]),
-                Height = int.Parse(dimensionsArray[1])
-            };
+                meta.Dimensions = new Dimensions()
+                {
+                    Width = int.Parse(dimensionsArray[0]),
+                    Height = int.Parse(dimensionsArray[1])
+                };
+            }
 
             // The rotation tag is optional; without it the dimensions are left as read.
             if ((_rotationRegex.Match(metaDataString)?.Groups["rotation"]?.Captures?.Count ?? 0) > 0)

@@ -44,7 +44,7 @@ namespace Valbeto.Evolution.VideoTranscoding
 
             // On cancellation the task faults with OperationCanceledException instead of being
             // marked canceled, before the process is killed and the ends of its streams arrive.
-            cancellationToken.Register(() => {
+            var registration = cancellationToken.Register(() => {
                 tcs.TrySetException(new OperationCanceledException($"{Command} execution canceled."));
                 ForceExit();
             });
@@ -74,7 +74,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                     _process.BeginErrorReadLine();
 
                     // Each wait gets the full timeout, so the total wait can reach three times
-                    // timeoutSeconds. The null or empty line marking the end of each stream must
+                    // timeoutSeconds. The null line marking the end of each stream must
                     // arrive before the collected text is complete.
                     if (_process.WaitForExit(timeoutSeconds * 1000) && _outputWait.WaitOne(timeoutSeconds * 1000) && _errorWait.WaitOne(timeoutSeconds * 1000))
                     {
@@ -82,9 +82,11 @@ namespace Valbeto.Evolution.VideoTranscoding
                     }
                     else
                     {
-                        ForceExit();
-
+                        // The timeout is set first, so a Kill that throws because the process has
+                        // already exited does not take its place.
                         tcs.TrySetException(new RunnerTimeoutException($"{Command} execution exceeded specified timeout of {timeoutSeconds} seconds."));
+
+                        ForceExit();
                     }
                 }
             }
@@ -93,6 +95,10 @@ namespace Valbeto.Evolution.VideoTranscoding
                 tcs.TrySetException(e);
             }
 
+            // The registration ends with the run, so a long-lived token does not keep this
+            // runner's callback.
+            registration.Dispose();
+
             // The method blocks until the process ends, so the returned task is already finished
             // when the caller gets it.
             return tcs.Task;
@@ -100,9 +106,9 @@ namespace Valbeto.Evolution.VideoTranscoding
 
         void Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            // A null or empty line signals end of stream. A handle that is already closed is not
-            // signalled, because the run may have ended already.
-            if (string.IsNullOrEmpty(e.Data) && _outputWait?.GetSafeWaitHandle()?.IsClosed != true)
+            // A null line signals end of stream; an empty line is output. A handle that is already
+            // closed is not signalled, because the run may have ended already.
+            if (e.Data == null && _outputWait?.GetSafeWaitHandle()?.IsClosed != true)
             {
                 _outputWait?.Set();
             }
@@ -116,7 +122,7 @@ namespace Valbeto.Evolution.VideoTranscoding
 
         void Process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            if (string.IsNullOrEmpty(e.Data) && _errorWait?.GetSafeWaitHandle()?.IsClosed != true)
+            if (e.Data == null && _errorWait?.GetSafeWaitHandle()?.IsClosed != true)
             {
                 _errorWait?.Set();
             }

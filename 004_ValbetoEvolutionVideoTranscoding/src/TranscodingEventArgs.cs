@@ -19,8 +19,8 @@ namespace Valbeto.Evolution.VideoTranscoding
         /// <param name="videoDuration"></param>
         public TranscodingEventArgs(TimeSpan processed, TimeSpan videoDuration)
         {
-            // Example: 30 s of a 120 s video gives 0.25; a zero duration gives infinity or NaN.
-            PercentComplete = processed.TotalMilliseconds / videoDuration.TotalMilliseconds;
+            // Example: 30 s of a 120 s video gives 0.25; a zero (unknown) duration gives 0.
+            PercentComplete = videoDuration.TotalMilliseconds > 0 ? processed.TotalMilliseconds / videoDuration.TotalMilliseconds : 0;
         }
 
         /// <summary>

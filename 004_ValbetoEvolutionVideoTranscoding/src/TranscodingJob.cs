@@ -183,8 +183,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                         }
 
                         var results = context.Outputs;
-                        // With no outputs the status stays Converting, yet the notification is
-                        // still raised below.
+                        // With no outputs the video is marked Error and no notification is raised.
                         if (results.Count > 0)
                         {
                             //Add all transcoded file results
@@ -201,6 +200,12 @@ namespace Valbeto.Evolution.VideoTranscoding
 
                             video.Status = FileStatus.Converted;
                             _dataService.Update(video);
+                        }
+                        else
+                        {
+                            video.Status = FileStatus.Error;
+                            _dataService.Update(video);
+                            return;
                         }
 
                         _loggingService.Info("Completed transcoding of video.", video);

@@ -162,7 +162,8 @@ namespace Valbeto.Evolution.VideoTranscoding
 
                     _loggingService.Info($"Completed transcoding {transcoder.Extension.ToUpperInvariant()} version of video.", context.Video);
 
-                    result.Status = TranscodeResultStatus.Complete;
+                    // A timeout of an earlier pass stays the result.
+                    if (result.Status != TranscodeResultStatus.Timeout) result.Status = TranscodeResultStatus.Complete;
                 }
                 catch (Exception ee)
                 {
@@ -181,6 +182,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                         result.Status = TranscodeResultStatus.Error;
                         result.Exception = ee;
 
+                        (_socketController?.MessageBus).Received -= handler;
                         throw ee;
                     }
 
