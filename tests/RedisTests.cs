@@ -159,9 +159,9 @@ namespace Valbeto.Tests
                 server.Kill();
                 server.WaitForExit();
             }
-            // Either of its connections (commands and subscription) reporting the failure is
-            // enough: the client is then disconnected, and one of them is at times not reported.
-            WaitFor(() => controller.Events.Contains("Faulted"));
+            // Both of its connections (commands and subscription) report the failure: until the
+            // second does, that one still takes a command and fails with it.
+            WaitFor(() => controller.Events.Count(e => e == "Faulted") >= 2);
             return client;
         }
 
