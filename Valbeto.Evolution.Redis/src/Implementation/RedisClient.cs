@@ -373,14 +373,14 @@ namespace Valbeto.Evolution.Redis.Implementation
       {
         // Only one read per interval; calls in between reuse the last count without asking the
         // multiplexer.
-        Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_MILLISECONDS * 10000));
+        Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_MILLISECONDS * TimeSpan.TicksPerMillisecond));
 
         var counters = _connection?.GetCounters()?.Interactive;
         if (counters == null)
         {
           // When no counters are available, it reports busy and retries after 10 ms, i.e. 100,000
           // ticks.
-          Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_AFTER_FAILURE_MILLISECONDS * 10000));
+          Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_AFTER_FAILURE_MILLISECONDS * TimeSpan.TicksPerMillisecond));
 
           return true;
         }
@@ -390,7 +390,7 @@ namespace Valbeto.Evolution.Redis.Implementation
         // if too many things are pending don't do more... it will just make things take longer.
         if (_outstandingDatabaseOperations > MAX_PENDING_ITEMS)
         {
-          Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_AFTER_FAILURE_MILLISECONDS * 10000));
+          Interlocked.Exchange(ref _nextCountCheck, nowTicks + (OUTSTANDING_OPERATIONS_CHECK_INTERVAL_AFTER_FAILURE_MILLISECONDS * TimeSpan.TicksPerMillisecond));
 
           return true;
         }
