@@ -293,7 +293,7 @@ namespace Valbeto.Evolution.Azure.Filestorage
 		/// <summary>
 		/// The latest value DateTimeOffset accepts, so the policy never expires.
 		/// </summary>
-		private static readonly DateTimeOffset SharedAccessPolicyExpiryDate = new DateTimeOffset(9999, 12, 31, 23, 59, 59, new TimeSpan(0));
+		private static readonly DateTimeOffset SharedAccessPolicyExpiryDate = new DateTimeOffset(9999, 12, 31, 23, 59, 59, TimeSpan.Zero);
 
 		private static readonly BlobRequestOptions UpdatePermissionRequestOptions =
 			new BlobRequestOptions
