@@ -105,7 +105,7 @@ namespace SocketBus
 		/// </summary>
 		public async Task Subscribe(Func<BrokeredMessage, Task> messageHandler)
 		{
-			var client = await GetTopicClientAsync();
+			await GetTopicClientAsync();
 
 			// create the subscription if it doesn't exist already
 			if (!await _namespaceManager.SubscriptionExistsAsync(TopicName, SubscriptionName).ConfigureAwait(false))

@@ -123,7 +123,6 @@ namespace Valbeto.Evolution.ServiceBus
         public void ResolveUnavailabilityNotifications()
         {
             var usersApi = Apis.Get<IUsers>();
-            var systemNotificationsApi = Apis.Get<ISystemNotifications>();
 
             usersApi?.RunAsUser(usersApi?.ServiceUserName,
                 () => this._unsafeApis.ResolveUnresolvedMessageBusNotificationsFor(_notificationGroupingKey));
@@ -165,7 +164,7 @@ namespace Valbeto.Evolution.ServiceBus
                                 systemNotificationContent,
                                 new SystemNotificationCreateOptions
                                 {
-                                    GroupingKey = "messagebus.unavailable"
+                                    GroupingKey = _notificationGroupingKey
                                 }));
                     }
                 }

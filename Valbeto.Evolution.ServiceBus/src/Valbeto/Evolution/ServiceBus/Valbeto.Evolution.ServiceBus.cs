@@ -287,7 +287,7 @@ namespace Valbeto.Evolution.ServiceBus
                 using (var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutCancellationTokenSource.Token, cancellationToken))
                 {
                     return _taskFactory
-                        .StartNew(() => func(linkedCancellationTokenSource.Token).TimeoutAsync((TimeSpan)timeout, linkedCancellationTokenSource.Token))
+                        .StartNew(() => func(linkedCancellationTokenSource.Token).TimeoutAsync(timeout.Value, linkedCancellationTokenSource.Token))
                         .Unwrap()
                         .GetAwaiter()
                         .GetResult();
