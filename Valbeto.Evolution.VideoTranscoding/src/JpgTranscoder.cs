@@ -41,7 +41,7 @@ namespace Valbeto.Evolution.VideoTranscoding
             // A video no longer than the poster second would have no frame there, so the first
             // frame is taken.
             if (metaData.Duration <= TimeSpan.FromSeconds(configuration.PosterSecond))
-                pos = TimeSpan.FromSeconds(0);
+                pos = TimeSpan.Zero;
             else
                 pos = TimeSpan.FromSeconds(configuration.PosterSecond);
 

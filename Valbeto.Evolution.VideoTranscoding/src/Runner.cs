@@ -61,7 +61,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
-                        FileName = Path.Combine(this.GetCurrentassemblyDirectory(),this.Command),
+                        FileName = Path.Combine(this.GetCurrentAssemblyDirectory(),this.Command),
                         Arguments = this.GetArgumentString()
                     }
                 })
@@ -155,13 +155,12 @@ namespace Valbeto.Evolution.VideoTranscoding
 
         string GetArgumentString()
         {
-            String seperator = string.Empty;
             // Example: {"i":"\"a\""}, {"":"\"b\""} becomes -i "a" "b" ; an empty key emits only
             // the value.
-            return string.Join(seperator, this.Arguments?.Select(arg => (string.IsNullOrEmpty(arg.Key) ? "" : "-" + arg.Key + " ") + arg.Value + " ")?.ToArray());
+            return string.Join(string.Empty, this.Arguments?.Select(arg => (string.IsNullOrEmpty(arg.Key) ? "" : "-" + arg.Key + " ") + arg.Value + " ")?.ToArray());
         }
 
-        string GetCurrentassemblyDirectory()
+        string GetCurrentAssemblyDirectory()
         {
             // CodeBase is a URI, so it is unescaped to get a file system path.
             return Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Path));

@@ -62,7 +62,7 @@ namespace Valbeto.Evolution.VideoTranscoding
                 // not parse is ignored.
                 if (TimeSpan.TryParse(TimeRegex.Match(e.Data).Groups["time"].Captures[0].Value, out var processed))
                 {
-                    return new TranscodingEventArgs(TimeSpan.FromSeconds(processed.TotalSeconds), metaData.Duration);
+                    return new TranscodingEventArgs(processed, metaData.Duration);
                 }
 
             }

@@ -2,16 +2,16 @@ namespace Valbeto.Evolution.VideoTranscoding
 {
 	public class TranscodingJobContext : ITranscodingJobContext
 	{
-		private ITranscoder _ccurrentTranscoder;
+		private ITranscoder _currentTranscoder;
 
 		public void Interrupt()
 		{
 			// The flag is set before the transcoder is stopped, so a job seeing the converter exit
 			// can tell it was interrupted.
 			IsInterrupted = true;
-			if (_ccurrentTranscoder != null)
+			if (_currentTranscoder != null)
 			{
-				_ccurrentTranscoder.ForceExit();
+				_currentTranscoder.ForceExit();
 			}
 		}
 
@@ -19,7 +19,7 @@ namespace Valbeto.Evolution.VideoTranscoding
 
 		public void RegisterCurrentTranscoder(ITranscoder transcoder)
 		{
-			_ccurrentTranscoder = transcoder;
+			_currentTranscoder = transcoder;
 		}
 	}
 }

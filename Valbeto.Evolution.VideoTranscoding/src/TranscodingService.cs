@@ -248,7 +248,7 @@ namespace Valbeto.Evolution.VideoTranscoding
             // the value.
             var dict = serialized.Split('&')
                 .Select(p => p?.Split('='))
-                .ToDictionary(p => p?.Select(x => x)?.FirstOrDefault(), p => System.Web.HttpUtility.UrlDecode(p?.Select(x => x)?.LastOrDefault()));
+                .ToDictionary(p => p?.FirstOrDefault(), p => System.Web.HttpUtility.UrlDecode(p?.LastOrDefault()));
 
             return new CancelQuery()
             {

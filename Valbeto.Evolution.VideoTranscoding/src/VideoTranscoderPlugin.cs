@@ -207,7 +207,7 @@ namespace Valbeto.Evolution.VideoTranscoding
 
             // FindOrCreate keys on store, path and name, so calling this again for the same file
             // adds no duplicate record.
-            var video = _dataService.FindOrCreate(new Video()
+            _dataService.FindOrCreate(new Video()
             {
                 FileStoreKey = fileStoreKey,
                 FileName = fileName,
@@ -641,26 +641,26 @@ namespace Valbeto.Evolution.VideoTranscoding
 
                 // Part 3 is the fragment GUID. Part 4 is either a folder GUID or the start of a
                 // file name.
-                var initialMkPart = getGuidFromFileName(resourceParts[3]);
+                var fragmentId = getGuidFromFileName(resourceParts[3]);
                 var containingFolderGuid = getGuidFromFileName(resourceParts[4]);
 
                 //Adds Support Files
-                if (resourceParts.Length > 5 && containingFolderGuid != Guid.Empty && initialMkPart != Guid.Empty)
+                if (resourceParts.Length > 5 && containingFolderGuid != Guid.Empty && fragmentId != Guid.Empty)
                 {
                     if (string.Compare(resourceParts[4], "xml", true) == 0 && resourceParts.Length <= 5)
                         continue;
 
-                    FactoryDefaultScriptedContentFragmentProviderFiles.AddUpdateSupplementaryFile(this, initialMkPart, containingFolderGuid.ToString("N"), string.Join(".", resourceParts.ToList().GetRange(5, resourceParts.Length -5)), assembly.GetManifestResourceStream(resource));
+                    FactoryDefaultScriptedContentFragmentProviderFiles.AddUpdateSupplementaryFile(this, fragmentId, containingFolderGuid.ToString("N"), string.Join(".", resourceParts.ToList().GetRange(5, resourceParts.Length -5)), assembly.GetManifestResourceStream(resource));
                     continue;
                 }
                 //Adds Files that will exist in the root for the thing (Template/Definition Files)
-                if (resourceParts.Length > 4 && initialMkPart != Guid.Empty)
+                if (resourceParts.Length > 4 && fragmentId != Guid.Empty)
                 {
                     // Layout fragment.name.ext, other than a bare fragment.xml: the file goes to
                     // the fragment root.
                     if (string.Compare(resourceParts[4], "xml", true) != 0 || resourceParts.Length > 5)
                     {
-                        FactoryDefaultScriptedContentFragmentProviderFiles.AddUpdateSupplementaryFile(this, initialMkPart, string.Join(".", resourceParts.ToList().GetRange(4, resourceParts.Length - 4)), assembly.GetManifestResourceStream(resource));
+                        FactoryDefaultScriptedContentFragmentProviderFiles.AddUpdateSupplementaryFile(this, fragmentId, string.Join(".", resourceParts.ToList().GetRange(4, resourceParts.Length - 4)), assembly.GetManifestResourceStream(resource));
                         continue;
                     }
                 }
