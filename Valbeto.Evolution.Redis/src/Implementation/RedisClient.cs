@@ -257,7 +257,7 @@ namespace Valbeto.Evolution.Redis.Implementation
       var tempKey = TEMP_KEY_PREFIX + "temp-" + Guid.NewGuid().ToString("N");
 
       long countToDelete;
-      bool wasRenamed = false;
+      bool renameFailed = false;
       try
       {
         if (tags.Length > 1)
@@ -297,7 +297,7 @@ namespace Valbeto.Evolution.Redis.Implementation
             // can happen if another process had already renamed the key
             countToDelete = 0;
             // Set when the rename threw, so the shared temporary key is left in place.
-            wasRenamed = true;
+            renameFailed = true;
           }
         }
 
@@ -330,7 +330,7 @@ namespace Valbeto.Evolution.Redis.Implementation
       finally
       {
         // if the rename failed, don't delete the temp key
-        if (!wasRenamed)
+        if (!renameFailed)
         {
           // Always runs after a rename or intersection, so the working set does not stay in Redis.
           database.KeyDelete(tempKey);
