@@ -143,7 +143,7 @@ namespace Valbeto.Evolution.Azure.Filestorage
 		{
 			switch (securedLevel)
 			{
-				case Azure.Filestorage.SecuredLevel.AllPublic: return BlobContainerPublicAccessType.Blob;
+				case SecuredLevel.AllPublic: return BlobContainerPublicAccessType.Blob;
 				// PerFile and PerUserPerFile are both private at container level. Access to them
 				// goes through signatures.
 				default: return BlobContainerPublicAccessType.Off;
